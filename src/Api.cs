@@ -10,7 +10,7 @@ namespace SelroDex
 {
     internal static class Api
     {
-        public const string BASE = "https://app.trendwatch.example";
+        public static string BASE { get { return Settings.Get("api", "https://app.trendwatch.example"); } }
         private const string UA = "TrendDesktopWidget/1.0 (Windows)";
 
         private static JavaScriptSerializer js = new JavaScriptSerializer();

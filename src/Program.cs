@@ -98,7 +98,7 @@ namespace SelroDex
                 using (WebClient c = new WebClient())
                 {
                     c.Encoding = Encoding.UTF8;
-                    v = c.DownloadString("https://widget.trendwatch.example/version.txt?t="
+                    v = c.DownloadString(Settings.Get("update", "https://widget.trendwatch.example") + "/version.txt?t="
                         + DateTime.Now.Ticks).Trim();
                 }
                 int remote, mine;
@@ -108,7 +108,7 @@ namespace SelroDex
                 string nw = exe + ".new";
                 using (WebClient c = new WebClient())
                 {
-                    c.DownloadFile("https://widget.trendwatch.example/SelroDex.exe?v=" + remote, nw);
+                    c.DownloadFile(Settings.Get("update", "https://widget.trendwatch.example") + "/SelroDex.exe?v=" + remote, nw);
                 }
                 if (new FileInfo(nw).Length < 20000)
                 {

@@ -107,7 +107,7 @@ namespace SelroDex {
         /// This needs a window handle, which exists by the time OnLoad runs.
         /// </summary>
         float DeviceDpi() { using (Graphics g = CreateGraphics()) return g.DpiX; }
-        static int Clamp(int v, int a, int b) { return v < a ? a : (v > b ? b : v); }
+        internal static int Clamp(int v, int a, int b) { return v < a ? a : (v > b ? b : v); }
         static string SpeedText(int s) { return s + "\ucd08\ub9c8\ub2e4"; }
 
         void Head(string t, int y) {
