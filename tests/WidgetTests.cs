@@ -120,7 +120,7 @@ namespace SelroDex {
                 Assert.True(w.list.Visible);
             }
         }
-    
+
         [Fact]
         public void Fetched_keywords_roll_and_a_failure_keeps_them() {
             bool fail = false;
