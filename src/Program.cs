@@ -117,7 +117,8 @@ namespace SelroDex
                 }
                 try { File.Delete(exe + ".old"); } catch { }
                 File.Move(exe, exe + ".old");
-                File.Move(nw, exe);
+                try { File.Move(nw, exe); }
+                catch { File.Move(exe + ".old", exe); throw; }
                 w.BeginInvoke(new Action(delegate
                 {
                     System.Diagnostics.Process.Start(exe, "--updated");
