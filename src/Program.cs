@@ -94,11 +94,12 @@ namespace SelroDex
         {
             try
             {
+                string site = Settings.Get("update", "https://widget.trendwatch.example");
                 string v;
                 using (WebClient c = new WebClient())
                 {
                     c.Encoding = Encoding.UTF8;
-                    v = c.DownloadString(Settings.Get("update", "https://widget.trendwatch.example") + "/version.txt?t="
+                    v = c.DownloadString(site + "/version.txt?t="
                         + DateTime.Now.Ticks).Trim();
                 }
                 int remote, mine;
@@ -108,7 +109,7 @@ namespace SelroDex
                 string nw = exe + ".new";
                 using (WebClient c = new WebClient())
                 {
-                    c.DownloadFile(Settings.Get("update", "https://widget.trendwatch.example") + "/SelroDex.exe?v=" + remote, nw);
+                    c.DownloadFile(site + "/SelroDex.exe?v=" + remote, nw);
                 }
                 if (new FileInfo(nw).Length < 20000)
                 {
