@@ -30,6 +30,7 @@ namespace SelroDex
         {
             try
             {
+                lock (values)
                 foreach (string line in File.ReadAllLines(FilePath, Encoding.UTF8))
                 {
                     int i = line.IndexOf('=');
@@ -56,7 +57,7 @@ namespace SelroDex
         public static string Get(string k, string d)
         {
             string x;
-            return values.TryGetValue(k, out x) ? x : d;
+            lock (values) return values.TryGetValue(k, out x) ? x : d;
         }
 
         public static int GetI(string k, int d)
@@ -73,8 +74,11 @@ namespace SelroDex
 
         public static void Set(string k, object o)
         {
-            values[k] = (o is bool) ? (((bool)o) ? "1" : "0") : Convert.ToString(o);
-            Save();
+            lock (values)
+            {
+                values[k] = (o is bool) ? (((bool)o) ? "1" : "0") : Convert.ToString(o);
+                Save();
+            }
         }
     }
 }

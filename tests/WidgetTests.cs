@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -38,6 +39,8 @@ namespace SelroDex {
             Assert.True(Settings.GetB("pinned", false));
             Settings.Set("speed", 4);
             Assert.Contains("speed=4\n", SettingsFile());
+            Parallel.For(0, 500, i => Settings.Set("n" + i, i));
+            Assert.All(Enumerable.Range(0, 500), i => Assert.Contains("n" + i + "=" + i + "\n", SettingsFile()));
         }
 
         [Fact]
