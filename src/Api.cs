@@ -69,8 +69,7 @@ namespace SelroDex
                 throw new Exception("api fail");
             Dictionary<string, object> d = (Dictionary<string, object>)j["data"];
             collected = null;
-            string[] dk = new string[] { "collectedAt", "anchorAt" };
-            foreach (string k in dk)
+            foreach (string k in new[] { "collectedAt", "anchorAt" })
             {
                 object o;
                 if (d.TryGetValue(k, out o) && o != null)
@@ -85,8 +84,7 @@ namespace SelroDex
                 }
             }
             List<KeywordItem> r = new List<KeywordItem>();
-            object[] arr = (object[])d["keywords"];
-            foreach (object o in arr)
+            foreach (object o in (object[])d["keywords"])
             {
                 Dictionary<string, object> m = o as Dictionary<string, object>;
                 if (m == null) continue;
