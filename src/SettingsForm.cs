@@ -81,9 +81,9 @@ namespace SelroDex {
             Controls.Add(auto);
             y += 40;
 
-            Button rp = new Button { Text = "\uc704\uce58 \ucc98\uc74c\uc73c\ub85c", Location = new Point(18, y), Size = new Size(120, 32), FlatStyle = FlatStyle.System };
-            rp.Click += (o, e) => w.ResetPos();
-            Controls.Add(rp);
+            Button reset = new Button { Text = "\uc704\uce58 \ucc98\uc74c\uc73c\ub85c", Location = new Point(18, y), Size = new Size(120, 32), FlatStyle = FlatStyle.System };
+            reset.Click += (o, e) => w.ResetPos();
+            Controls.Add(reset);
             Button close = new Button { Text = "\ub2eb\uae30", Location = new Point(244, y), Size = new Size(100, 32), FlatStyle = FlatStyle.System };
             close.Click += (o, e) => Close();
             Controls.Add(close);
