@@ -98,7 +98,7 @@ namespace SelroDex {
             // This is a 340-pixel span at 96 DPI scaled to the current DPI, times 1.5. It gives
             // 510 at 96 DPI and 765 at 144 DPI, so the dialog sits that far plus 40 left of the
             // work area's right edge.
-            int wp = (int)(340f * DeviceDpi() / 96f * 1.5f);
+            int wp = (int)(340f * Dpi() / 96f * 1.5f);
             // Math.Max keeps the dialog at least 20 pixels inside the left and top of the work
             // area on small screens.
             Location = new Point(Math.Max(wa.Left + 20, wa.Right - Width - wp - 40), Math.Max(wa.Top + 20, wa.Bottom - Height - 24));
@@ -106,7 +106,7 @@ namespace SelroDex {
         /// <summary>
         /// This needs a window handle, which exists by the time OnLoad runs.
         /// </summary>
-        float DeviceDpi() { using (Graphics g = CreateGraphics()) return g.DpiX; }
+        float Dpi() { using (Graphics g = CreateGraphics()) return g.DpiX; }
         internal static int Clamp(int v, int a, int b) { return v < a ? a : (v > b ? b : v); }
         static string SpeedText(int s) { return s + "\ucd08\ub9c8\ub2e4"; }
 
